@@ -23,7 +23,7 @@ namespace Device_Interface
 
         public static STBL_Packet[] Encode(byte[] TX_data)
         {
-            List<CDES.STBL_Packet> messages = new List<STBL_Packet>();
+            List<STBL_Packet> messages = new List<STBL_Packet>();
 
             int data_length = TX_data.Length;
             // Oversized input yields an empty array rather than a truncated message.
@@ -42,6 +42,7 @@ namespace Device_Interface
             // Packet indices are 1-based; RX_Factory rejects index 0.
             int index = 1;
             int pos = 0;
+            byte rolling_sum = 0;
             while (pos < data_length)
             {
                 int length = data_length - pos;
@@ -53,6 +54,12 @@ namespace Device_Interface
                 byte[] buffer = new byte[length];
                 Array.Copy(TX_data, pos, buffer, 0, length);
                 STBL_Packet packet = new STBL_Packet(buffer, index, no_packets);
+                // Each checksum covers all data sent so far in the message, as RX_Factory checks it.
+                packet.Checksum = (byte)(packet.Checksum - rolling_sum);
+                foreach (byte b in buffer)
+                {
+                    rolling_sum += b;
+                }
                 messages.Add(packet);
 
                 pos += length;

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using VetDataCapture.Communication.Data;
 using Device_Interface;
 using Vet_Data;
+using AnimalClassification = VetDataCapture.Communication.Data.AnimalClassification;
+using Record = VetDataCapture.Communication.Data.Record;
 
 namespace VetDataCapture.Communication.Modem
 {
@@ -131,9 +133,9 @@ namespace VetDataCapture.Communication.Modem
 				new Report_Feedback((count, total) => onTransferProgressReported(count, total)),
 				new Report_Complete((records, code) =>
 					{
-						// Any code other than Completed is reported as a cancellation with no
+						// Any code other than Normal is reported as a cancellation with no
 						// records.
-						if (code == Report_Complete_Code.Completed)
+						if (code == Report_Complete_Code.Normal)
 						{
 							onTransferCompleted(records.Select(r => ConvertReceivedRecord(r)), TransferCompleteReason.Normal);
 							return;
