@@ -59,7 +59,7 @@ namespace VetDataCapture.DataAcquisition
             try
             {
                 var result = await e.TransferTask;
-                this._hub.Publish( new StatusSuccessMessage( this, $"{this.SelectedMonitor?.Name} : {Resources.RecordsFetchSuccess}" ) );
+                this._hub.Publish( new StatusSuccessMessage( this, $"{this.SelectedMonitor?.Name} : {string.Format( Resources.RecordsFetchSuccess, result.Count() )}" ) );
                 this._hub.Publish( new FetchedDataRecordsMessage( this, result ) );
                 System.Diagnostics.Trace.WriteLine( "Data Records fetch is complete." );
             }

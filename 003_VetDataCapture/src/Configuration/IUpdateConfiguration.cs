@@ -1,0 +1,7 @@
+namespace VetDataCapture.Configuration
+{
+	internal interface IUpdateConfiguration
+	{
+		void UpdateConfiguration(ApplicationConfiguration configuration);
+	}
+}
