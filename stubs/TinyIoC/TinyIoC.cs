@@ -129,15 +129,13 @@ namespace TinyIoC
 			while (pending.Count > 0)
 			{
 				var assembly = pending.Pop();
-				var name = assembly.GetName().Name;
-				if (found.ContainsKey(name) || _frameworkPrefixes.Any(p => name.StartsWith(p, StringComparison.Ordinal)))
-				{
-					continue;
-				}
-				found.Add(name, assembly);
+				found[assembly.GetName().Name] = assembly;
 				foreach (var reference in assembly.GetReferencedAssemblies())
 				{
-					pending.Push(Assembly.Load(reference));
+					if (!found.ContainsKey(reference.Name) && !_frameworkPrefixes.Any(p => reference.Name.StartsWith(p, StringComparison.Ordinal)))
+					{
+						pending.Push(Assembly.Load(reference));
+					}
 				}
 			}
 			return found.Values;

@@ -43,6 +43,11 @@ namespace VetDataCapture.DataReporting
 
 		public override IDocumentPaginatorSource Source => _paginator.Source;
 
+		public override void ComputePageCount()
+		{
+			_paginator.ComputePageCount();
+		}
+
 		public override DocumentPage GetPage(int pageNumber)
 		{
 			if (!_paginator.IsPageCountValid)
@@ -51,6 +56,10 @@ namespace VetDataCapture.DataReporting
 			}
 
 			var page = _paginator.GetPage(pageNumber);
+			if (page == DocumentPage.Missing)
+			{
+				return page;
+			}
 			var number = _firstPageNumber + pageNumber;
 			_header.PageNumber = number;
 			var footer = new TFooter
