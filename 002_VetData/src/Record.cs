@@ -62,10 +62,12 @@ namespace Vet_Data
             // Without this binder the formatter would build any type named in the file; with it,
             // unlisted types stop the read.
             bf.Binder = new Record_Binder();
-            Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
-            Record3[] records = (Record3[])bf.Deserialize(stream);
-            stream.Close();
-            return records;
+            // The using block closes the file even when the read or the cast throws.
+            using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                Record3[] records = (Record3[])bf.Deserialize(stream);
+                return records;
+            }
         }
 
         private string Print_Record(Record3 record)

@@ -92,6 +92,8 @@ namespace VetDataCapture
 				var logFile = Path.Combine(targetDir, $"UnhandledException_{DateTimeOffset.Now.ToLocalTime():yyyy-MM-ddTHH-mm-ss}.log");
 				using (var fileStream = File.Create(logFile))
 				{
+					// The listener's writer buffers its text, so flush it into the stream first.
+					Trace.Flush();
 					// The listener leaves the position at the end of what it wrote, so rewind
 					// first or CopyTo writes nothing to the log file.
 					_traceStream.Seek(0, SeekOrigin.Begin);
@@ -275,9 +277,15 @@ namespace VetDataCapture
 			printView.Left = -1024*12;
 			printView.Top = -2160;
 			printView.Show();
-			toExecute(printView);
-			// If toExecute throws, this line is skipped and the off-screen window stays open.
-			printView.Close();
+			try
+			{
+				toExecute(printView);
+			}
+			finally
+			{
+				// Closed even when toExecute throws, so no off-screen window stays open.
+				printView.Close();
+			}
 		}
 
 		private void PrintSelectedRowsAsReport()

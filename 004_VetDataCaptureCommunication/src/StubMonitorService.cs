@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using VetDataCapture.Communication.Data;
@@ -14,7 +15,7 @@ namespace VetDataCapture.Communication
 	public sealed class StubMonitorService : IMonitorService
 	{
 		public StubMonitorService() { }
-		private readonly DateTime _timestamp = DateTime.Parse("22-Apr-2017 19:17:15");
+		private readonly DateTime _timestamp = DateTime.Parse("22-Apr-2017 19:17:15", CultureInfo.InvariantCulture);
 		private readonly Random _random = new Random();
 
 		public event EventHandler<TransferInitiatedEventArgs> TransferInitiated;

@@ -97,6 +97,14 @@ namespace VetDataCapture.Tests
 			File.Delete(path);
 		}
 
+		[Fact]
+		public void MonitorInfoComparesMonitorsWithNullArrays()
+		{
+			Assert.True(default(MonitorInfo) == default(MonitorInfo));
+			Assert.False(default(MonitorInfo) == MonitorInfo.Dummy);
+			Assert.False(MonitorInfo.Dummy.Equals(default(MonitorInfo)));
+		}
+
 		private class ManualTiming : ITiming, IDisposable
 		{
 			public Action Expire;
@@ -141,7 +149,7 @@ namespace VetDataCapture.Tests
 			}
 		}
 
-		private static (RecordSource Source, ScriptedModem Modem, ManualTiming Timing, Func<Task<IEnumerable<Record>>> Transfer) StartTransfer()
+		private static (RecordSource Source, ScriptedModem Modem, ManualTiming Timing, Func<Task<IEnumerable<Record>>> Transfer) StartTransfer(bool connectionClosedFirst = false)
 		{
 			var timing = new ManualTiming();
 			var source = new RecordSource(timing, TimeSpan.FromMinutes(1));
@@ -149,6 +157,10 @@ namespace VetDataCapture.Tests
 			Task<IEnumerable<Record>> transfer = null;
 			source.TransferInitiated += (s, e) => transfer = e.TransferTask;
 			source.ListenForTransfer(modem, MonitorInfo.Dummy, new ProgressLog());
+			if (connectionClosedFirst)
+			{
+				modem.Lost();
+			}
 			modem.Started(3);
 			return (source, modem, timing, () => transfer);
 		}
@@ -162,6 +174,10 @@ namespace VetDataCapture.Tests
 			Assert.True(started.Modem.Stopped);
 			Assert.True(started.Timing.Stopped);
 			await Assert.ThrowsAsync<TaskCanceledException>(() => started.Transfer());
+
+			// The modem's own completion arriving after the timeout is ignored.
+			started.Modem.Completed(new Record[0], TransferCompleteReason.Normal);
+			Assert.True(started.Transfer().IsCanceled);
 		}
 
 		[Fact]
@@ -173,6 +189,16 @@ namespace VetDataCapture.Tests
 			started.Modem.Lost();
 
 			Assert.True(closed);
+			Assert.True(started.Timing.Stopped);
+			await Assert.ThrowsAsync<TaskCanceledException>(() => started.Transfer());
+		}
+
+		[Fact]
+		public async Task RecordSourceStartsNoCountdownForATransferAfterTheConnectionClosed()
+		{
+			var started = StartTransfer(connectionClosedFirst: true);
+
+			Assert.Null(started.Timing.Expire);
 			await Assert.ThrowsAsync<TaskCanceledException>(() => started.Transfer());
 		}
 

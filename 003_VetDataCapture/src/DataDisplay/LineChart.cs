@@ -214,11 +214,11 @@ namespace VetDataCapture.DataDisplay {
         }
 
         /// <summary>
-        /// Only the grid is redrawn here. The line points do not depend on this delta except
-        /// through the axis bounds.
+        /// The whole chart is redrawn here. The line points depend on this delta through the axis
+        /// bounds, which are stretched to one delta when the data spans less.
         /// </summary>
         private void OnXAxisMajorGridlineDeltaChanged(TimeSpan oldValue, TimeSpan newValue) {
-            DrawGridlines();
+            RedrawChart();
         }
 
         // XAxisMinorGridlineDelta
@@ -252,8 +252,8 @@ namespace VetDataCapture.DataDisplay {
         }
 
         /// <summary>
-        /// Only the visual state is updated here. The canvases are not redrawn when the limit is
-        /// raised back above the data span.
+        /// Updates the visual state, and redraws the canvases when the limit is raised back above
+        /// the data span.
         /// </summary>
         private void OnMaximumTimeShownChanged(TimeSpan oldValue, TimeSpan newValue) {
             (DateTime minTimestamp, DateTime maxTimestamp) = CalculateXaxisBounds();
@@ -262,6 +262,7 @@ namespace VetDataCapture.DataDisplay {
                 VisualStateManager.GoToState(this, "DataLimitExceeded", true);
 			} else {
                 VisualStateManager.GoToState(this, "Normal", true);
+                RedrawChart();
             }
         }
 
@@ -418,8 +419,12 @@ namespace VetDataCapture.DataDisplay {
 		}
 
         private void DrawGridlines() {
-            // Null-conditional so gridline property changes before the template is applied do
-            // nothing. The helpers called below dereference _gridCanvas directly.
+            // Gridline property changes before the template is applied do nothing, since the
+            // helpers called below dereference _gridCanvas directly; the first canvas SizeChanged
+            // event draws the grid.
+            if (_gridCanvas == null) {
+                return;
+            }
             _gridCanvas?.Children?.Clear(); 
 
             if (!AreGridlinesDrawn) {
@@ -523,11 +528,11 @@ namespace VetDataCapture.DataDisplay {
             }
 
             if(MaxRange - MinRange > MajorGridlineDelta) {
-                // The starting value is MinRange plus its remainder, not MinRange rounded to a
-                // multiple. For example, MinRange 5 with delta 10 starts at 10, while MinRange 0
+                // The starting value is the first multiple of the delta at or above MinRange. For
+                // example, MinRange 5 or -5 with delta 10 starts at 10 or 0, while MinRange 0
                 // starts at 0. Horizontal lines are drawn only when the range is wider than one
                 // delta.
-                for(var value = MinRange + (MinRange % MajorGridlineDelta); value <= MaxRange; value += MajorGridlineDelta) {
+                for(var value = Math.Ceiling(MinRange / MajorGridlineDelta) * MajorGridlineDelta; value <= MaxRange; value += MajorGridlineDelta) {
                     DrawSingleHorizontalGridlineAt(CalculateYCoordinateOfDatum(value));
                 }
             }

@@ -51,7 +51,7 @@ namespace VetDataCapture.DataReporting
             data.PropertyChanged += OnDataContextPropertyChanged;
         }
 
-        private void RegenerateReport()
+        private void RegenerateReport(PrintDialog printDialog = null)
         {
             Cursor oldCursor = Cursor;
             Cursor oldViewerCursor = viewer.Cursor;
@@ -60,7 +60,7 @@ namespace VetDataCapture.DataReporting
                 Cursor = Cursors.Wait;
                 viewer.Cursor = Cursors.Wait;
 
-                XpsDocument report = CreateReportAsXpsDocument();
+                XpsDocument report = CreateReportAsXpsDocument(printDialog);
                 // Only the first fixed document of the sequence is shown; the report is written as
                 // a single document by CreateReportAsXpsDocument, so there is never a second one
                 // to pick up.
@@ -73,15 +73,16 @@ namespace VetDataCapture.DataReporting
             }
         }
 
-        private XpsDocument CreateReportAsXpsDocument()
+        private XpsDocument CreateReportAsXpsDocument(PrintDialog printDialog = null)
         {
             // An infinite column width keeps the flow document in a single column across the full
             // printable width.
             _theReport.ColumnWidth = double.PositiveInfinity;
             _theReport.DataContext = DataContext;
-            // A fresh PrintDialog supplies the default printer's printable area, so the on-screen
-            // and PDF layout follows that printer's page size.
-            var printDocument = new PrintDialog();
+            // The print dialog the user chose in supplies the printable area when printing; else a
+            // fresh PrintDialog supplies the default printer's, so the on-screen and PDF layout
+            // follows that printer's page size.
+            var printDocument = printDialog ?? new PrintDialog();
             _theReport.PageWidth = printDocument.PrintableAreaWidth;
             _theReport.PageHeight = printDocument.PrintableAreaHeight;
             // Casts DataContext to ReportViewModel without a check; a context of any other type
@@ -146,7 +147,7 @@ namespace VetDataCapture.DataReporting
                 // report is rebuilt so pagination matches the selected paper before printing.
                 _theReport.PageWidth = printDocument.PrintableAreaWidth;
                 _theReport.PageHeight = printDocument.PrintableAreaHeight;
-                RegenerateReport();
+                RegenerateReport(printDocument);
                 // Prints the paginator of the regenerated viewer document, so the output contains
                 // exactly what the charts and data checkboxes currently include.
                 printDocument.PrintDocument(viewer.Document.DocumentPaginator, "Vital Signs Report");

@@ -66,17 +66,17 @@ namespace VetDataCapture.Communication.Data
 		}
 
 		/// <summary>
-		/// Casting MacAddress or Data to IStructuralEquatable requires them to be non-null on this
-		/// instance.
+		/// MacAddress and Data are compared by content; a null array equals only another null one,
+		/// as hashing allows either to be null.
 		/// </summary>
 		public bool Equals(MonitorInfo other)
 		{
 			return string.Equals(Name, other.Name, StringComparison.Ordinal)
-				&& ((IStructuralEquatable)MacAddress).Equals(other.MacAddress, StructuralComparisons.StructuralEqualityComparer)
+				&& StructuralComparisons.StructuralEqualityComparer.Equals(MacAddress, other.MacAddress)
 				&& Rssi == other.Rssi
 				&& AddressType == other.AddressType
 				&& Bond == other.Bond
-				&& ((IStructuralEquatable)Data).Equals(other.Data, StructuralComparisons.StructuralEqualityComparer);
+				&& StructuralComparisons.StructuralEqualityComparer.Equals(Data, other.Data);
 		}
 
 		public static bool operator ==(MonitorInfo lhs, MonitorInfo rhs)

@@ -72,9 +72,12 @@ namespace VetDataCapture.Communication.Monitor
 
 			TransferInitiated?.Invoke(this, new TransferInitiatedEventArgs(_taskCompletionSource.Task));
 			_progress?.Report((0, totalRecords));
-			// The countdown starts only after handlers receive the task, and is stopped by
-			// completion or expiry.
-			_countdown = _timing.CreateCountdownTimer(_timeout, _onTimeoutExpired);
+			// The countdown starts only after handlers receive the task, and only while the
+			// connection is open; it is stopped by completion, expiry or the connection closing.
+			if (!_isConnectionClosed)
+			{
+				_countdown = _timing.CreateCountdownTimer(_timeout, _onTimeoutExpired);
+			}
 		}
 
 		private void ReportProgress(int recordsReceived, int totalRecords)
@@ -84,23 +87,23 @@ namespace VetDataCapture.Communication.Monitor
 
 		/// <summary>
 		/// Locked so timeout cancellation and a modem completion do not complete the task together;
-		/// SetCanceled and SetResult throw if it is already finished.
+		/// the later of the two finds the countdown gone and the task finished, and leaves both.
 		/// </summary>
 		private void ReportCompleted(IEnumerable<Record> records, TransferCompleteReason reason)
 		{
 			lock (_locker)
 			{
-				_countdown.Dispose();
+				_countdown?.Dispose();
 				_countdown = null;
 				if (reason == TransferCompleteReason.Cancelled)
 				{
 					Trace.WriteLine("System reports transfer was cancelled. No records will be returned.");
-					_taskCompletionSource.SetCanceled();
+					_taskCompletionSource.TrySetCanceled();
 					return;
 				}
 				// Count() enumerates the records once here, before handlers enumerate them again.
 				Trace.WriteLine($"Transfer is complete. Received {records.Count()} record(s).");
-				_taskCompletionSource.SetResult(records);
+				_taskCompletionSource.TrySetResult(records);
 			}
 		}
 
@@ -109,6 +112,12 @@ namespace VetDataCapture.Communication.Monitor
 			Trace.WriteLine("Modem reports connection was terminated.");
 			_isConnectionClosed = true;
 			MonitorConnectionClosed?.Invoke(this, EventArgs.Empty);
+			// The transfer ends with the connection, so its countdown stops too.
+			lock (_locker)
+			{
+				_countdown?.Dispose();
+				_countdown = null;
+			}
 			// TrySetCanceled, since the task may already have completed or may not exist yet.
 			_taskCompletionSource?.TrySetCanceled();
 		}
