@@ -227,7 +227,7 @@ namespace Device_Interface
                 Write_Log("No connection to " + scanned_device.ToString());
                 return false;
             }
-            byte handle = m_connected_device.m_conenction_handle;
+            byte handle = m_connected_device.m_connection_handle;
             m_vsm.m_connection_handle = handle;
 
             lock (m_services)
@@ -352,7 +352,7 @@ namespace Device_Interface
             {
                 m_disconnect_requested = true;
                 m_connection_changed.Reset();
-                Send_Command(3, 0, new byte[] { m_connected_device.m_conenction_handle });
+                Send_Command(3, 0, new byte[] { m_connected_device.m_connection_handle });
                 m_connection_changed.WaitOne(RESPONSE_TIMEOUT_MS);
             }
             m_connected_device.m_connected = false;
@@ -466,7 +466,7 @@ namespace Device_Interface
             foreach (STBL_Packet packet in CDES.Encode(message))
             {
                 byte[] write = new byte[4 + packet.Buffer.Length];
-                write[0] = m_connected_device.m_conenction_handle;
+                write[0] = m_connected_device.m_connection_handle;
                 Put_UInt16(write, 1, m_connected_device.m_tx_handle);
                 write[3] = (byte)packet.Buffer.Length;
                 Array.Copy(packet.Buffer, 0, write, 4, packet.Buffer.Length);
@@ -635,7 +635,7 @@ namespace Device_Interface
                 status.timeout = Get_UInt16(payload, 11);
                 status.latency = Get_UInt16(payload, 13);
                 status.bonding = payload[15];
-                m_connected_device.m_conenction_handle = status.connection_handle;
+                m_connected_device.m_connection_handle = status.connection_handle;
                 m_connected_device.m_connected = (status.flags & 0x01) != 0;
                 m_connection_changed.Set();
             }

@@ -14,7 +14,7 @@ namespace Device_Interface
         /// </summary>
         public const int MAX_LENGTH = 4080;
 
-        List<byte> m_recive_buffer;
+        List<byte> m_receive_buffer;
         int m_packets_in_message;
 
         int m_next_index;
@@ -71,7 +71,7 @@ namespace Device_Interface
 
         public void Reset()
         {
-            m_recive_buffer = null;
+            m_receive_buffer = null;
             m_rolling_sum = 0;
         }
 
@@ -89,7 +89,7 @@ namespace Device_Interface
                 BT_Modem.m_instance.Write_Log("CDES dropped");
                 // A bad packet discards any partly built message, so later packets are refused
                 // until a new index 1 arrives.
-                m_recive_buffer = null;
+                m_receive_buffer = null;
                 return rc;
             }
 
@@ -97,12 +97,12 @@ namespace Device_Interface
             if (packet.Index == 1)
             {
                 BT_Modem.m_instance.Write_Log("CDES create");
-                m_recive_buffer = new List<byte>();
+                m_receive_buffer = new List<byte>();
                 m_packets_in_message = packet.Count;
                 m_next_index = 2;
                 rc = true;
             }
-            else if (m_recive_buffer == null)
+            else if (m_receive_buffer == null)
             {
                 BT_Modem.m_instance.Write_Log("No RX buffer");
                 return false;
@@ -110,7 +110,7 @@ namespace Device_Interface
             else if (packet.Index != m_next_index || packet.Count != m_packets_in_message)
             {
                 BT_Modem.m_instance.Write_Log("packet count fail");
-                m_recive_buffer = null;
+                m_receive_buffer = null;
                 return false;
             }
             else
@@ -118,13 +118,13 @@ namespace Device_Interface
                 m_next_index++;
             }
 
-            m_recive_buffer.AddRange(packet.Data);
+            m_receive_buffer.AddRange(packet.Data);
 
             // Index never exceeds Count after RX_Factory, so equality marks the final packet.
             if (packet.Index == m_packets_in_message)
             {
-                output_buffer = m_recive_buffer.ToArray();
-                m_recive_buffer = null;
+                output_buffer = m_receive_buffer.ToArray();
+                m_receive_buffer = null;
                 BT_Modem.m_instance.Write_Log("Return packet");
                 return rc;
             }

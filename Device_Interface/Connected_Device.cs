@@ -7,7 +7,7 @@ namespace Device_Interface
     /// </summary>
     class Connected_Device
     {
-        public byte m_conenction_handle;
+        public byte m_connection_handle;
 
         public UInt16 m_tx_handle;
         public UInt16 m_rx_handle;

@@ -19,14 +19,14 @@ namespace Device_Interface
             while (index < GAP_scan_data.Length)
             {
                 GAP_Advertising_Entry entry = new GAP_Advertising_Entry();
-                entry.length = (byte)GAP_scan_data[index++];
+                entry.length = GAP_scan_data[index++];
                 // A zero length or an entry running past the buffer ends parsing; entries already
                 // read are still returned.
                 if (entry.length < 1 || GAP_scan_data.Length - index < entry.length)
                 {
                     return list.ToArray();
                 }
-                entry.type = (byte)GAP_scan_data[index++];
+                entry.type = GAP_scan_data[index++];
                 entry.data = new byte[entry.length - 1];
                 for (int i = 0; i < entry.data.Length; i++)
                 {

@@ -46,7 +46,7 @@ namespace Device_Interface
 
             // Runs before the index range checks, so a rejected frame may already have changed
             // rolling_sum.
-            if (!packet.Verfy_Checksum(ref rolling_sum))
+            if (!packet.Verify_Checksum(ref rolling_sum))
             {
                 return null;
             }
@@ -79,7 +79,7 @@ namespace Device_Interface
             m_buffer = buffer;
         }
 
-        private bool Verfy_Checksum(ref byte rolling_sum)
+        private bool Verify_Checksum(ref byte rolling_sum)
         {
             // All 16 data bytes are summed, not just Length of them.
             for (int i = 3; i < 19; i++)

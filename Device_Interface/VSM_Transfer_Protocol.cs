@@ -147,14 +147,14 @@ namespace Device_Interface
                 // Seconds since the Unix epoch, giving a UTC time.
                 retval.Timestamp = From_Unix_Time(timestamp);
                 retval.AnimalType = (Vet_Data.AnimalClassification)animal_type;
-                retval.Systolic = (ushort)systolic;
-                retval.Diastolic = (ushort)diastolic;
-                retval.MeanArterialPressure = (ushort)MAP;
-                retval.HR = (ushort)HR;
-                retval.SpO2 = (byte)SpO2;
+                retval.Systolic = systolic;
+                retval.Diastolic = diastolic;
+                retval.MeanArterialPressure = MAP;
+                retval.HR = HR;
+                retval.SpO2 = SpO2;
                 // Tenths of a degree: 385 becomes 38.5.
                 retval.CelsiusTemperature = (decimal)temperature_tenths_c / 10;
-                retval.ErrorData = (byte)error;
+                retval.ErrorData = error;
                 return retval;
             }
         }
@@ -167,8 +167,7 @@ namespace Device_Interface
             public byte checksum;
 
             /// <summary>
-            /// Expected record size, revision and record limit, matching the values checked when
-            /// decoding a transfer start.
+            /// Expected record size, revision and record limit of a transfer start.
             /// </summary>
             public const UInt16 SIZE_BYTES = 18;
             public const byte REVISION = 3;
@@ -285,16 +284,16 @@ namespace Device_Interface
         {
             byte[] TX_data = new byte[7];
             // Counts above 960 are clamped; negative counts are not checked.
-            if (number_of_records > 960)
+            if (number_of_records > VSM_Transfer_Initiate_Data.MAX_RECORDS)
             {
-                number_of_records = 960;
+                number_of_records = VSM_Transfer_Initiate_Data.MAX_RECORDS;
             }
             TX_data[0] = 2;
             TX_data[1] = (byte)(number_of_records >> 8);
             TX_data[2] = (byte)(number_of_records);
             TX_data[3] = 0;
-            TX_data[4] = 18;
-            TX_data[5] = 3;
+            TX_data[4] = (byte)VSM_Transfer_Initiate_Data.SIZE_BYTES;
+            TX_data[5] = VSM_Transfer_Initiate_Data.REVISION;
 
             //Generate checksum
             byte sum = 0;
@@ -336,27 +335,27 @@ namespace Device_Interface
             //Looks at parsed correctly
             VSM_Transfer_Initiate_Data record = new VSM_Transfer_Initiate_Data();
             record.number_of_records = (UInt16)(buffer[1] << 8);
-            record.number_of_records |= (UInt16)(buffer[2]);
+            record.number_of_records |= buffer[2];
 
             record.record_size_bytes = (UInt16)(buffer[3] << 8);
-            record.record_size_bytes |= (UInt16)(buffer[4]);
+            record.record_size_bytes |= buffer[4];
 
-            record.revision_number = (byte)(buffer[5]);
-            record.checksum = (byte)(buffer[6]);
+            record.revision_number = buffer[5];
+            record.checksum = buffer[6];
 
 
             //Check stuff out
-            if (record.record_size_bytes != 18)
+            if (record.record_size_bytes != VSM_Transfer_Initiate_Data.SIZE_BYTES)
             {
                 return false;
             }
 
-            if (record.revision_number != 3)
+            if (record.revision_number != VSM_Transfer_Initiate_Data.REVISION)
             {
                 return false;
             }
 
-            if (record.number_of_records > 960)
+            if (record.number_of_records > VSM_Transfer_Initiate_Data.MAX_RECORDS)
             {
                 return false;
             }
@@ -378,35 +377,35 @@ namespace Device_Interface
             }
 
             record = new Record_Raw_3();
-            record.record_type = (byte)(buffer[1]);
+            record.record_type = buffer[1];
 
             // Four little-endian bytes: 0x10 0x00 0x00 0x00 gives 16 seconds.
-            record.timestamp = (uint)(buffer[2]);
+            record.timestamp = buffer[2];
             record.timestamp |= (uint)(buffer[3] << 8);
             record.timestamp |= (uint)(buffer[4] << 16);
             record.timestamp |= (uint)(buffer[5] << 24);
 
-            record.animal_type = (byte)(buffer[6]);
+            record.animal_type = buffer[6];
 
-            record.systolic = (byte)(buffer[7]);
+            record.systolic = buffer[7];
             record.systolic |= (UInt16)(buffer[8] << 8);
 
-            record.diastolic = (byte)(buffer[9]);
+            record.diastolic = buffer[9];
             record.diastolic |= (UInt16)(buffer[10] << 8);
 
-            record.MAP = (byte)(buffer[11]);
+            record.MAP = buffer[11];
             record.MAP |= (UInt16)(buffer[12] << 8);
 
-            record.HR = (byte)(buffer[13]);
+            record.HR = buffer[13];
             record.HR |= (UInt16)(buffer[14] << 8);
 
-            record.SpO2 = (byte)(buffer[15]);
+            record.SpO2 = buffer[15];
 
             //Little endian...
-            record.temperature_tenths_c = (byte)(buffer[16]);
+            record.temperature_tenths_c = buffer[16];
             record.temperature_tenths_c |= (UInt16)(buffer[17] << 8);
 
-            record.error = (byte)(buffer[18]);
+            record.error = buffer[18];
 
             return true;
         }
