@@ -140,8 +140,8 @@ namespace VetDataCapture.DataDisplay
 
         private void UpdateRange()
         {
-            if (FindExtrema(d_ => d_.Where(d__ => !d__.IsEmpty).Min(d => d.Datum.Value)) is var (found, min)
-                && found
+            if (FindExtrema(data => data.Where(d => !d.IsEmpty).Min(d => d.Datum.Value)) is var (foundMin, min)
+                && foundMin
                 )
             {
                 // A step of 0 uses the raw extremes, which also avoids a division by zero in the
@@ -151,8 +151,8 @@ namespace VetDataCapture.DataDisplay
                     : CalculateMinimumToEnsureLowestTickIsAtLeastRangeDeltaBelowLowestDatum(min);
             }
 
-            if (FindExtrema(d_ => d_.Where(d__ => !d__.IsEmpty).Max(d => d.Datum.Value)) is var (_found, max)
-                && _found
+            if (FindExtrema(data => data.Where(d => !d.IsEmpty).Max(d => d.Datum.Value)) is var (foundMax, max)
+                && foundMax
                 )
             {
                 MaxRange = RangeDelta == 0

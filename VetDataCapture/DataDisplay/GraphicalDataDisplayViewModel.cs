@@ -120,8 +120,8 @@ namespace VetDataCapture.DataDisplay
 
         private void UpdateTemperatureChartAxisLabel(ApplicationConfiguration currentConfiguration)
         {
-            // A unit value of 0 selects the Celsius label. Every other value selects Fahrenheit.
-            Temperature.YAxisLabel = (int)currentConfiguration.Temperature == 0
+            // Celsius selects the Celsius label. Every other scale selects Fahrenheit.
+            Temperature.YAxisLabel = currentConfiguration.Temperature == TemperatureScale.Celsius
                 ? Resources.AxisLabelCelsius
                 : Resources.AxisLabelFahrenheit;
         }

@@ -159,7 +159,7 @@ namespace VetDataCapture.DataDisplay {
             ((LineChart)d).OnMajorGridlineDeltaChanged((decimal)e.OldValue, (decimal)e.NewValue);
         }
 
-        private void OnMajorGridlineDeltaChanged(decimal oldVale, decimal newValue) {
+        private void OnMajorGridlineDeltaChanged(decimal oldValue, decimal newValue) {
             RedrawChart();
         }
 
@@ -451,8 +451,8 @@ namespace VetDataCapture.DataDisplay {
             // The first major gridline after the left edge. Later lines are spaced one delta apart
             // in pixels, and lines past the canvas width are not drawn.
             var minTickXCoordinate = CalculateSpanToNextMajorGridline(minTimestamp).TotalSeconds * pixelsPerSecond;
-            var framesPerSecond = XAxisMajorGridlineDelta.TotalSeconds * pixelsPerSecond;
-            for(var coordinate = minTickXCoordinate; coordinate <= _gridCanvas.ActualWidth; coordinate += framesPerSecond) {
+            var pixelsPerMajorGridline = XAxisMajorGridlineDelta.TotalSeconds * pixelsPerSecond;
+            for(var coordinate = minTickXCoordinate; coordinate <= _gridCanvas.ActualWidth; coordinate += pixelsPerMajorGridline) {
                 DrawSingleVerticalGridlineAt(coordinate, isMajorGridline: true);
 			}
 		}
@@ -513,8 +513,8 @@ namespace VetDataCapture.DataDisplay {
 
             var pixelsPerSecond = CalculatePixelsPerSecond();
             var minTickXCoordinate = CalculateSpanToNextMinorTick(minTimestamp).TotalSeconds * pixelsPerSecond;
-            var framesPerSecond = XAxisMinorGridlineDelta.TotalSeconds * pixelsPerSecond;
-            for (var coordinate = minTickXCoordinate; coordinate <= _gridCanvas.ActualWidth; coordinate += framesPerSecond) {
+            var pixelsPerMinorTick = XAxisMinorGridlineDelta.TotalSeconds * pixelsPerSecond;
+            for (var coordinate = minTickXCoordinate; coordinate <= _gridCanvas.ActualWidth; coordinate += pixelsPerMinorTick) {
                 DrawSingleVerticalGridlineAt(coordinate, isMajorGridline: false);
             }
         }

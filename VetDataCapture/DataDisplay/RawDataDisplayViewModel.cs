@@ -56,7 +56,7 @@ namespace VetDataCapture.DataDisplay
             // this collection.. This is just simpler to reason about..
             CollectionViewSource.GetDefaultView( this.DataRecords ).SortDescriptions.Add( new SortDescription( "Timestamp", ListSortDirection.Descending ) );
 
-            this.ApplyZoographicsCommand = new RelayCommand( _ => this.ApplyZoographics(), _ => this.CanApplyZoogrpahics() );
+            this.ApplyZoographicsCommand = new RelayCommand( _ => this.ApplyZoographics(), _ => this.CanApplyZoographics() );
 
             this._dispatcher = Dispatcher.CurrentDispatcher;
             // Hub messages may arrive off the UI thread, so replacing the bound collection is
@@ -102,7 +102,7 @@ namespace VetDataCapture.DataDisplay
                 if ( this.PropertyChanged != null )
                     this.PropertyChanged( this, _patientNameChangedEventArgs );
 
-                // Each of the four fields takes part in CanApplyZoogrpahics, so every setter
+                // Each of the four fields takes part in CanApplyZoographics, so every setter
                 // re-raises CanExecuteChanged.
                 this.ApplyZoographicsCommand.RaiseCanExecuteChanged();
             }
@@ -166,7 +166,7 @@ namespace VetDataCapture.DataDisplay
             System.Diagnostics.Trace.WriteLine( $"Added {this.DataRecords.Count} record(s) for display." );
         }
 
-        private bool CanApplyZoogrpahics()
+        private bool CanApplyZoographics()
         {
             // Since we cannot determine which records were added or changed, if the new value for any field is whitespace, that means
             // every record is newly updated. We may as well just require them all now to avoid running into validation issues

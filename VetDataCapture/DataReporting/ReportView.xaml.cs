@@ -82,9 +82,9 @@ namespace VetDataCapture.DataReporting
             // The print dialog the user chose in supplies the printable area when printing; else a
             // fresh PrintDialog supplies the default printer's, so the on-screen and PDF layout
             // follows that printer's page size.
-            var printDocument = printDialog ?? new PrintDialog();
-            _theReport.PageWidth = printDocument.PrintableAreaWidth;
-            _theReport.PageHeight = printDocument.PrintableAreaHeight;
+            var dialog = printDialog ?? new PrintDialog();
+            _theReport.PageWidth = dialog.PrintableAreaWidth;
+            _theReport.PageHeight = dialog.PrintableAreaHeight;
             // Casts DataContext to ReportViewModel without a check; a context of any other type
             // fails here with a null reference.
             var paginator = new HeaderFooterPaginator<HeaderViewModel, FooterViewModel>(1, _theReport, (DataContext as ReportViewModel).Header);
@@ -132,9 +132,9 @@ namespace VetDataCapture.DataReporting
 
         private void PrintReport()
         {
-            var printDocument = new PrintDialog();
+            var printDialog = new PrintDialog();
 
-            var userPrintedReport = printDocument.ShowDialog();
+            var userPrintedReport = printDialog.ShowDialog();
             if (userPrintedReport != true)
             {
                 return;
@@ -145,12 +145,12 @@ namespace VetDataCapture.DataReporting
                 PrintingMessage.Visibility = Visibility;
                 // The page size chosen in the dialog overrides the default-printer size, and the
                 // report is rebuilt so pagination matches the selected paper before printing.
-                _theReport.PageWidth = printDocument.PrintableAreaWidth;
-                _theReport.PageHeight = printDocument.PrintableAreaHeight;
-                RegenerateReport(printDocument);
+                _theReport.PageWidth = printDialog.PrintableAreaWidth;
+                _theReport.PageHeight = printDialog.PrintableAreaHeight;
+                RegenerateReport(printDialog);
                 // Prints the paginator of the regenerated viewer document, so the output contains
                 // exactly what the charts and data checkboxes currently include.
-                printDocument.PrintDocument(viewer.Document.DocumentPaginator, "Vital Signs Report");
+                printDialog.PrintDocument(viewer.Document.DocumentPaginator, "Vital Signs Report");
             }
             finally
             {
