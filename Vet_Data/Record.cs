@@ -65,8 +65,7 @@ namespace Vet_Data
             // The using block closes the file even when the read or the cast throws.
             using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                Record3[] records = (Record3[])bf.Deserialize(stream);
-                return records;
+                return (Record3[])bf.Deserialize(stream);
             }
         }
 

@@ -375,10 +375,6 @@ namespace VetDataCapture.DataDisplay {
 
         private IEnumerable<IEnumerable<Point>> CalculatePointsForPolyline() {
             (DateTime minTimestamp, DateTime maxTimestamp) = CalculateXaxisBounds();
-            // The bounds are copied to a local that the lambda captures. The point sequence is
-            // lazy and is only enumerated when the PointCollection is built.
-            var minTimestampCache = minTimestamp;
-            
             var pixelsPerSecond = CalculatePixelsPerSecond();
 
             // Readings are sorted first so each polyline runs left to right. PartitionBy splits
@@ -386,9 +382,10 @@ namespace VetDataCapture.DataDisplay {
             // what breaks the line where readings are missing.
             var partitionedData = ChartData.OrderBy(d => d.Timestamp).PartitionBy(d => d.IsEmpty);
             foreach (var partition in partitionedData) {
+                // The point sequence is lazy and is only enumerated when the PointCollection is built.
                 var points = partition.Select(d =>
                         new Point(
-                            x: d.Timestamp.Subtract(minTimestampCache).TotalSeconds * pixelsPerSecond,
+                            x: d.Timestamp.Subtract(minTimestamp).TotalSeconds * pixelsPerSecond,
                             y: CalculateYCoordinateOfDatum(d.Datum.Value)
                         )
                     );

@@ -376,7 +376,7 @@ namespace VetDataCapture.DataReporting
         private BlockUIContainer CreateBloodPressureChart()
         {
             var parent = (ReportViewModel) DataContext;
-            var bpGraph = new BlockUIContainer(new BloodPressureGraphView
+            return new BlockUIContainer(new BloodPressureGraphView
             {
                 DataContext = parent.GraphData.BloodPressure,
                 Height = 192,
@@ -385,14 +385,12 @@ namespace VetDataCapture.DataReporting
             {
                 Name = "BloodPressureGraph"
             };
-
-            return bpGraph;
         }
 
         private BlockUIContainer CreateSpO2Chart()
         {
             var parent = (ReportViewModel) DataContext;
-            var spO2Graph = new BlockUIContainer(new OxygenSaturationGraphView
+            return new BlockUIContainer(new OxygenSaturationGraphView
             {
                 DataContext = parent.GraphData.OxygenSaturation,
                 Height = 144,
@@ -401,14 +399,12 @@ namespace VetDataCapture.DataReporting
             {
                 Name = "SpO2Graph"
             };
-
-            return spO2Graph;
         }
 
         private BlockUIContainer CreateTemperatureChart()
         {
             var parent = (ReportViewModel) DataContext;
-            var temperatureGraph = new BlockUIContainer(new TemperatureGraphView
+            return new BlockUIContainer(new TemperatureGraphView
             {
                 DataContext = parent.GraphData.Temperature,
                 Height = 144,
@@ -417,14 +413,12 @@ namespace VetDataCapture.DataReporting
             {
                 Name = "TemperatureGraph"
             };
-
-            return temperatureGraph;
         }
 
         private BlockUIContainer CreateHeartRateChart()
         {
             var parent = (ReportViewModel) DataContext;
-            var heartRateGraph = new BlockUIContainer(new HeartRateGraphView
+            return new BlockUIContainer(new HeartRateGraphView
             {
                 DataContext = parent.GraphData.HeartRate,
                 Height = 144,
@@ -433,8 +427,6 @@ namespace VetDataCapture.DataReporting
             {
                 Name = "HeartRateGraph"
             };
-
-            return heartRateGraph;
         }
 
         private void OnIncludeChartsClick(object sender, RoutedEventArgs e)
